@@ -45,7 +45,10 @@ namespace ScreenPeaker {
             SetupCanvases();
 
             var deviceEnum = new MMDeviceEnumerator();
-            device = deviceEnum.GetDefaultAudioEndpoint(DataFlow.Capture, Role.Communications);
+            // GetDefaultAudioEndpoint throws when there is no default capture device, so ask first.
+            device = deviceEnum.HasDefaultAudioEndpoint(DataFlow.Capture, Role.Communications)
+                ? deviceEnum.GetDefaultAudioEndpoint(DataFlow.Capture, Role.Communications)
+                : null;
             if (device == null) {
                 ShowErrorLabel("No default capture device found.");
                 return;
@@ -106,7 +109,7 @@ namespace ScreenPeaker {
                     else if (weightedPeak > 1)
                         weightedPeak = 1;
 
-                    if (peakValue != CanvasImage2.Opacity) {
+                    if (weightedPeak != CanvasImage2.Opacity) {
                         CanvasImage2.Opacity = weightedPeak;
                     }
                 }
@@ -125,14 +128,13 @@ namespace ScreenPeaker {
             BitmapImage bottom = null;
             BitmapImage top = null;
             foreach (var file in files) {
-                // The pattern is unanchored and matched against the full path, so any file whose
-                // path contains "bottom." plus an extension matches. Only the first match in
-                // directory order is kept.
-                if (Regex.IsMatch(file, @"bottom\.(jpg|jpeg|gif|png|bmp)", RegexOptions.IgnoreCase) && bottom == null) {
+                // The pattern is anchored and matched against the file name alone, so only
+                // "bottom." plus an extension matches. Only the first match in directory order is kept.
+                if (Regex.IsMatch(Path.GetFileName(file), @"^bottom\.(jpg|jpeg|gif|png|bmp)$", RegexOptions.IgnoreCase) && bottom == null) {
                     bottom = new BitmapImage(new Uri(file));
                 }
 
-                if (Regex.IsMatch(file, @"top\.(jpg|jpeg|gif|png|bmp)", RegexOptions.IgnoreCase) && top == null) {
+                if (Regex.IsMatch(Path.GetFileName(file), @"^top\.(jpg|jpeg|gif|png|bmp)$", RegexOptions.IgnoreCase) && top == null) {
                     top = new BitmapImage(new Uri(file));
                 }
             }
