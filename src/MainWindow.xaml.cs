@@ -95,7 +95,7 @@ namespace ScreenPeaker {
             timer.Interval = TimeSpan.FromMilliseconds(1);
             timer.Tick += (e, j) => {
                 if (device != null) {
-                    var peakValue = (float) device.AudioMeterInformation.MasterPeakValue;
+                    var peakValue = device.AudioMeterInformation.MasterPeakValue;
 
                     // Each tick pulls the level down by 0.11 and pushes it up by 0.55 times the
                     // current peak, so a steady peak of 0.2 holds it still and a peak of 1.0
