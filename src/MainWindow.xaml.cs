@@ -76,13 +76,13 @@ namespace ScreenPeaker {
                     RedRect.Visibility = Visibility.Visible;
                     // A new local timer for each press hides the red screen once after 500 ms and
                     // then stops itself.
-                    DispatcherTimer timer = new DispatcherTimer();
-                    timer.Interval = TimeSpan.FromMilliseconds(500);
-                    timer.Tick += (l, j) => {
+                    DispatcherTimer flashTimer = new DispatcherTimer();
+                    flashTimer.Interval = TimeSpan.FromMilliseconds(500);
+                    flashTimer.Tick += (sender, args) => {
                         RedRect.Visibility = Visibility.Hidden;
-                        timer.Stop();
+                        flashTimer.Stop();
                     };
-                    timer.Start();
+                    flashTimer.Start();
                     // Console.Beep blocks for its whole duration, so it runs off the UI thread to
                     // keep the flash and input responsive.
                     Task.Run(() => Console.Beep(100, 500));
@@ -93,7 +93,7 @@ namespace ScreenPeaker {
         void SetupTimer() {
             // The interval is as short as possible so the fade follows the microphone closely.
             timer.Interval = TimeSpan.FromMilliseconds(1);
-            timer.Tick += (e, j) => {
+            timer.Tick += (sender, args) => {
                 if (device != null) {
                     var peakValue = device.AudioMeterInformation.MasterPeakValue;
 
