@@ -129,7 +129,7 @@ namespace ScreenPeaker {
             BitmapImage top = null;
             foreach (var file in files) {
                 // The pattern is anchored and matched against the file name alone, so only
-                // "bottom." plus an extension matches. Only the first match in directory order is kept.
+                // "bottom." or "top." plus a listed extension matches. Only the first match in directory order is kept.
                 if (Regex.IsMatch(Path.GetFileName(file), @"^bottom\.(jpg|jpeg|gif|png|bmp)$", RegexOptions.IgnoreCase) && bottom == null) {
                     bottom = new BitmapImage(new Uri(file));
                 }
